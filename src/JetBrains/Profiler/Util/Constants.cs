@@ -1,5 +1,15 @@
+using System;
+
 namespace JetBrains.Profiler.Util
 {
+  /// <summary>
+  /// The product's name and birth date, for the title and copyright.
+  /// </summary>
+  public static class Defines
+  {
+    public const string ProductDisplayName = "Profiler";
+    public static readonly DateTime DateTimeProductBirth = new DateTime(2004, 1, 1);
+  }
   public static class EnvVarsConstants
   {
     /// <summary>

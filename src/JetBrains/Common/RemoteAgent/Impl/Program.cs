@@ -12,7 +12,6 @@ using JetBrains.Common.Remotable.Agent;
 using JetBrains.Lifetimes;
 using JetBrains.Util;
 using JetBrains.Util.Logging;
-using JetBrains.Util.dataStructures;
 using Uri = System.Uri;
 
 namespace JetBrains.Common.RemoteAgent.Impl

@@ -172,15 +172,35 @@ namespace JetBrains.Profiler.Agent.Remote.WebServer
 
     internal class WinService : ServiceBase
     {
+      private Thread myThread;
+
+      public WinService()
+      {
+        ServiceName = RemoteAgentConstants.ServiceName;
+      }
+
       #region Overrides of ServiceBase
 
       /// <summary>
-      /// The service start path only parses the arguments; it starts no servers and discards the
-      /// parsed options.
+      /// Starts the same servers as the console start, from the service's arguments, on a thread of
+      /// their own, so the start does not block.
       /// </summary>
       protected override void OnStart(string[] args)
       {
-        ProcessCommmandLine(args);
+        KeepRunning = true;
+        myThread = new Thread(() => Program.Run(args));
+        myThread.Start();
+      }
+
+      /// <summary>
+      /// Ends the wait of the start, which then shuts the servers down.
+      /// </summary>
+      protected override void OnStop()
+      {
+        KeepRunning = false;
+        if (ExitEvent != null)
+          ExitEvent.Set();
+        myThread.Join();
       }
 
       #endregion
@@ -247,7 +267,18 @@ namespace JetBrains.Profiler.Agent.Remote.WebServer
 
     public static bool KeepRunning = true;
 
+    /// <summary>
+    /// The Windows service control manager starts the service with no interactive user.
+    /// </summary>
     private static void Main(string[] args)
+    {
+      if (Environment.OSVersion.Platform == PlatformID.Win32NT && !Environment.UserInteractive)
+        ServiceBase.Run(new WinService());
+      else
+        Run(args);
+    }
+
+    private static void Run(string[] args)
     {
       AppOptions opts = ProcessCommmandLine(args);
       SetupLogging(opts);
