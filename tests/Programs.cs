@@ -19,7 +19,10 @@ namespace JetBrains.Tests
     public const string WebServer = "JetBrains.Profiler.Agent.Remote.WebServer.exe";
     public const string Agent = "JetBrains.Common.RemoteAgent.exe";
 
+    private const string CursorQuestion = "\x1b[6n";
     private readonly Process myProcess;
+    private readonly Thread myReader;
+    private bool myAnswered;
     private readonly StringBuilder myOutput = new StringBuilder();
 
     public Running(string program, string args, string dataHome = null)
@@ -33,14 +36,30 @@ namespace JetBrains.Tests
       };
       if (dataHome != null)
         info.EnvironmentVariables["XDG_DATA_HOME"] = dataHome;
-      myProcess = new Process {StartInfo = info};
-      myProcess.OutputDataReceived += (sender, e) =>
+      myProcess = Process.Start(info);
+      myReader = new Thread(Read) {IsBackground = true};
+      myReader.Start();
+    }
+
+    /// <summary>
+    /// Collects the output without its carriage returns, and answers the program's question for the
+    /// cursor position as a terminal does: Mono's console asks it when Ctrl-C is first handled.
+    /// </summary>
+    private void Read()
+    {
+      var buffer = new char[4096];
+      int count;
+      while ((count = myProcess.StandardOutput.Read(buffer, 0, buffer.Length)) > 0)
       {
         lock (myOutput)
-          myOutput.AppendLine(e.Data);
-      };
-      myProcess.Start();
-      myProcess.BeginOutputReadLine();
+          myOutput.Append(new string(buffer, 0, count).Replace("\r", ""));
+        if (!myAnswered && Output.Contains(CursorQuestion))
+        {
+          myAnswered = true;
+          myProcess.StandardInput.Write("\x1b[1;1R");
+          myProcess.StandardInput.Flush();
+        }
+      }
     }
 
     public string Output
@@ -60,12 +79,12 @@ namespace JetBrains.Tests
     }
 
     /// <summary>
-    /// Presses Ctrl-C a second after the prompt, as a user does: the program takes it only once it
-    /// waits.
+    /// Presses Ctrl-C once the program waits for it.
     /// </summary>
     public void CtrlC()
     {
-      Thread.Sleep(1000);
+      WaitFor(CursorQuestion);
+      Thread.Sleep(300);
       myProcess.StandardInput.Write('\x03');
       myProcess.StandardInput.Flush();
     }
@@ -73,7 +92,7 @@ namespace JetBrains.Tests
     public int Exit()
     {
       Assert.True(myProcess.WaitForExit(30000));
-      myProcess.WaitForExit();
+      myReader.Join();
       return myProcess.ExitCode;
     }
 
