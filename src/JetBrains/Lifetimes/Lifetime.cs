@@ -35,8 +35,7 @@ namespace JetBrains.Lifetimes
 
     public void AddAction([NotNull] Action action)
     {
-      lock (myActions)
-        myActions.Push(action);
+      myActions.Push(action);
     }
 
     public void AddDispose([NotNull] IDisposable disposable)
