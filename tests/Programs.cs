@@ -13,6 +13,7 @@ namespace JetBrains.Tests
 {
   /// <summary>
   /// A built program run under mono in a terminal, as a user runs it, so that Ctrl-C reaches it.
+  /// The shell execs mono, so that the exit code is the program's and not that of a shell hit by Ctrl-C too.
   /// </summary>
   internal sealed class Running : IDisposable
   {
@@ -27,7 +28,7 @@ namespace JetBrains.Tests
 
     public Running(string program, string args, string dataHome = null)
     {
-      var command = string.Format("mono {0} {1}", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, program), args);
+      var command = string.Format("exec mono {0} {1}", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, program), args);
       var info = new ProcessStartInfo("script", "-qefc '" + command + "' /dev/null")
       {
         UseShellExecute = false,
