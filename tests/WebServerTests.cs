@@ -89,6 +89,17 @@ namespace JetBrains.Tests
         running.CtrlC();
         running.Exit();
       }
+
+      var site = Path.Combine(Site(), "my site");
+      Directory.CreateDirectory(site);
+      File.WriteAllText(Path.Combine(site, "a.txt"), "spaced");
+      port = Running.FreePort();
+      File.WriteAllText(file, string.Format("/i=127.0.0.1 /p={0} /r \"/x\" /a=\"{1}\"", port, site));
+      using (var running = new Running(Running.WebServer, "@" + file))
+      {
+        running.WaitFor("Press Ctrl-C");
+        Assert.Equal("200 spaced", Get(string.Format("http://127.0.0.1:{0}/x/a.txt", port)));
+      }
     }
 
     [Fact]

@@ -236,11 +236,11 @@ namespace JetBrains.Profiler.Agent.Remote.WebServer
         // so command line values win.
         if (optFileArgName != null)
         {
-          // Splits on whitespace but keeps double-quoted runs whole, quotes included.
-          var reg = new Regex(@"[^""\s]+|""[^""]*""");
+          // Splits on whitespace but keeps double-quoted runs whole; the quotes are then dropped.
+          var reg = new Regex(@"(?:[^""\s]|""[^""]*"")+");
           string cfgFileName = optFileArgName.Remove(0, 1);
           using (var str = new StreamReader(cfgFileName))
-            opts.ExtraArgs.AddRange(opts.OptsDesc.Parse((from Match m in reg.Matches(str.ReadToEnd()) select m.Value)));
+            opts.ExtraArgs.AddRange(opts.OptsDesc.Parse((from Match m in reg.Matches(str.ReadToEnd()) select m.Value.Replace("\"", string.Empty))));
         }
         // The @file token itself comes back as unrecognized from Parse, so it is filtered out here
         // rather than reported.
