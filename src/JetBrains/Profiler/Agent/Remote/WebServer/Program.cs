@@ -32,7 +32,7 @@ namespace JetBrains.Profiler.Agent.Remote.WebServer
       public static readonly bool SupportedIPv4 = Socket.SupportsIPv4;
       public static readonly bool SupportedIPv6 = Socket.OSSupportsIPv6;
 
-      private const int DefaultPort = 9000;
+      private const int DefaultPort = RemoteAgentConstants.DefaultPort;
       private const string DefaultVirtRoot = "/RemoteAgent/";
       private const string DefaultAppDir = @".\RemoteAgent.WebService";
       #region propreties

@@ -3,7 +3,7 @@ namespace JetBrains.Profiler.Agent.Remote.WebServer
   public static class RemoteAgentConstants
   {
     /// <summary>
-    /// Same value as AppOptions.DefaultPort; keep the two in sync.
+    /// The web server's default port, which AppOptions.DefaultPort takes.
     /// </summary>
     public const int DefaultPort = 9000;
     public const string DefaultUserGroup = @"JetBrains Remote Profile Users";
