@@ -35,7 +35,7 @@ namespace JetBrains.Profiler.Agent.Remote.WebServer
       private const int DefaultPort = RemoteAgentConstants.DefaultPort;
       private const string DefaultVirtRoot = "/RemoteAgent/";
       private const string DefaultAppDir = @".\RemoteAgent.WebService";
-      #region propreties
+      #region properties
 
       public bool DisplayHelp;
       public IPAddress[] Addresses;
@@ -67,9 +67,9 @@ namespace JetBrains.Profiler.Agent.Remote.WebServer
         Port = DefaultPort;
         // Any casing of yes, true, on, ntlm or 1 turns authentication on; an unset variable
         // becomes "" and leaves it off.
-        var authIsSetVer = (Environment.GetEnvironmentVariable(EnvVarsNames.JetbrainsAgentCheckAuth) ?? "").ToLower();
-        string[] authIsSetyesLike = {"yes", "true", "on", "ntlm", "1"}; 
-        AuthIsOn = authIsSetyesLike.Contains(authIsSetVer);
+        var checkAuthValue = (Environment.GetEnvironmentVariable(EnvVarsNames.JetbrainsAgentCheckAuth) ?? "").ToLower();
+        string[] yesLikeValues = {"yes", "true", "on", "ntlm", "1"}; 
+        AuthIsOn = yesLikeValues.Contains(checkAuthValue);
         EnableLogging = true;
         LogFileName = Environment.GetEnvironmentVariable(EnvVarsNames.JetbrainsAgentLogFile);
         AppPath = DefaultAppDir;
@@ -101,7 +101,7 @@ namespace JetBrains.Profiler.Agent.Remote.WebServer
                          "i=|interfaces=", "Set network interface addresses to listen (default - all)",
                          (IEnumerable<string> vs) => {
                                  // Any unparsable address makes IPAddress.Parse throw, which
-                                 // ProcessCommmandLine turns into an error message plus help.
+                                 // ProcessCommandLine turns into an error message plus help.
                                  if (!CollectionUtil.IsEmpty(vs))
                                    Addresses = vs.Select(IPAddress.Parse).ToArray();
                                }
@@ -224,7 +224,7 @@ namespace JetBrains.Profiler.Agent.Remote.WebServer
     /// Never throws: any parse failure is stored in ErrorMessage and turns on DisplayHelp, so Main
     /// shows usage instead of starting.
     /// </summary>
-    private static AppOptions ProcessCommmandLine(string[] args)
+    private static AppOptions ProcessCommandLine(string[] args)
     {
       var opts = new AppOptions();
 
@@ -280,7 +280,7 @@ namespace JetBrains.Profiler.Agent.Remote.WebServer
 
     private static void Run(string[] args)
     {
-      AppOptions opts = ProcessCommmandLine(args);
+      AppOptions opts = ProcessCommandLine(args);
       SetupLogging(opts);
 
       Logger.LogMessage(@"Started ""{0}"" {1}", Process.GetCurrentProcess().ProcessName, String.Join(" ", args));
