@@ -160,7 +160,7 @@ namespace JetBrains.Profiler.Agent.Remote.WebServer
                          "f|fixasptemp", string.Empty, v => FixAspTemp = v != null
                          },
                        {
-                         "t=|temp=", string.Format("Set temp path"), v =>
+                         "t=|temp=", "Set temp path", v =>
                                                            {
                                                              if (v != null)
                                                                TempPath = v;
